@@ -24,8 +24,7 @@ namespace IXVEVO.Omen.Core.Model.Device.Models
         public byte F24KeyCode { get; set; }
         public ConcurrentDictionary<AccessoryMacroPhysicalButton, AccessoryMacroItem> Macros { get; } = new ConcurrentDictionary<AccessoryMacroPhysicalButton, AccessoryMacroItem>();
 
-        // Daisy: software mode and the macro on/off flag.
-        public bool SoftwareEnabled { get; set; }
+        // Daisy: the macro on/off flag.
         public bool? MacroEnableFlag { get; set; }
 
         public bool Is(int pid, int vid) => Convert.ToInt32(PID, 16) == pid && Convert.ToInt32(VID, 16) == vid;

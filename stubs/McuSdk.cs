@@ -31,7 +31,7 @@ namespace Hp.Bridge.Client.SDKs.McuSDK
     public static class McuMouseHelper
     {
         public static Task<int> OpenDevice(int pid, int vid, string interfaceString) => McuHandles.Open(AccessoryType.HPMouse_Daisy, pid, vid);
-        public static Task<bool> SetSWEnable(int handle) => McuHandles.Use(handle, d => d.SoftwareEnabled = true);
+        public static Task<bool> SetSWEnable(int handle) => McuHandles.Use(handle, d => { });
         public static Task<bool> SetMacroEnableFlag(int handle, bool isEnable) => McuHandles.Use(handle, d => d.MacroEnableFlag = isEnable);
         public static Task<bool> CloseDevice(int handle) => McuHandles.Close(handle);
     }
