@@ -22,7 +22,7 @@ namespace IXVEVO.Omen.AccessoryKeyboardLightingModule.Models
         }
 
         private static AccessoryDevice Keyboard(int pid, int vid) =>
-            DeviceModel.GetAttachedByType(AccessoryType.HP_435_Wireless_Keyboard_Woodstock).Keys.FirstOrDefault(d => d.Is(pid, vid));
+            Hp.Bridge.Client.SDKs.McuSDK.McuHandles.Find(AccessoryType.HP_435_Wireless_Keyboard_Woodstock, pid, vid);
     }
 }
 
@@ -43,7 +43,7 @@ namespace Hp.Bridge.Client.SDKs.McuSDK
 
         public static Task<int> Open(AccessoryType type, int pid, int vid)
         {
-            var device = DeviceModel.GetAttachedByType(type).Keys.FirstOrDefault(d => d.Is(pid, vid));
+            var device = Find(type, pid, vid);
             if (device == null) return Task.FromResult(-1);
             lock (open)
             {
@@ -51,6 +51,9 @@ namespace Hp.Bridge.Client.SDKs.McuSDK
                 return Task.FromResult(last);
             }
         }
+
+        public static AccessoryDevice Find(AccessoryType type, int pid, int vid) =>
+            DeviceModel.GetAttachedByType(type).Keys.FirstOrDefault(d => d.Is(pid, vid));
 
         public static Task<bool> Use(int handle, Action<AccessoryDevice> command)
         {
