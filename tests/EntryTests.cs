@@ -104,12 +104,16 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg.Tests
         }
 
         [Fact]
-        public void DaisyAttachedAtStartGetsTheRegistrysFlag()
+        public void DaisyGetsTheRegistrysFlagAtStartAndHoldingItsButtonsTogglesIt()
         {
             DaisyHelper.SetMouseEnableFlag(false);
             Start(Daisy);
 
             Assert.False(Device(Daisy).MacroEnableFlag);
+            var buttons = new[] { MouseButtons.Right, MouseButtons.XButton1, MouseButtons.XButton2 };
+            foreach (var button in buttons) OmenHwndSourceHook.Instance.Raise(new MouseDownEventObject(new MouseEventArgs(button, 1, 0, 0, 0)));
+            foreach (var button in buttons) OmenHwndSourceHook.Instance.Raise(new MouseUpEventObject(new MouseEventArgs(button, 1, 0, 0, 0)));
+            Assert.True(DaisyHelper.GetMouseEnableFlag());
         }
 
         [Fact]

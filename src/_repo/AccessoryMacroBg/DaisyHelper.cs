@@ -103,15 +103,15 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                 MouseEventArgs args = (System.Windows.Forms.MouseEventArgs)obj.Payload.Object;
                 if (!DaisyMouseCodeTable.ContainsKey(args.Button))
                     return;
+                if (!isKeyPress.ContainsValue(false))
+                {
+                    var flag = !GetMouseEnableFlag();
+                    OMENEventSource.Log.Info("[AccessoryMacroBg] DaisyHelper - MouseUpEventHandler - SetMouseEnableFlag " + flag.ToString());
+                    SetMouseEnableFlag(flag);
+                }
                 if (isKeyPress.ContainsKey(args.Button))
                 {
                     isKeyPress[args.Button] = false;
-                }
-                if (!isKeyPress.ContainsValue(false))
-                {
-                    var flag = GetMouseEnableFlag();
-                    OMENEventSource.Log.Info("[AccessoryMacroBg] DaisyHelper - MouseUpEventHandler - SetMouseEnableFlag " + flag.ToString());
-                    SetMouseEnableFlag(flag);
                 }
 
                 if (!GetMouseEnableFlag())

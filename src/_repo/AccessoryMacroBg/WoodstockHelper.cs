@@ -186,7 +186,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                 ObservableCollection<AccessoryMacroItem> macroList = new ObservableCollection<AccessoryMacroItem>();
                 var t = Task.Run(async () =>
                 {
-                    IAccessoryMacroItemStorageModel storageModel = new AccessoryMacroItemStorageModel(KeyMarcoPath, AccessoryType.HPMouse_Daisy);
+                    IAccessoryMacroItemStorageModel storageModel = new AccessoryMacroItemStorageModel(KeyMarcoPath, WOODSTOCK);
                     return await storageModel.GetAllMacroItemsAsync();
                 });
                 macroList = t.Result;
