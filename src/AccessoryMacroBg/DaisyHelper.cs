@@ -21,8 +21,8 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
     public class DaisyHelper
     {
         private const string KeyOmenRootPath = "SOFTWARE\\IXVEVO\\OMEN Ally";
-        private const string KeyMarcoPath = @"AccMacros";
-        private const string KeyMarcoEnableFlag = @"IsMacroEnable";
+        private const string KeyMacroPath = @"AccMacros";
+        private const string KeyMacroEnableFlag = @"IsMacroEnable";
 		public static PipeServer _pipeserver = null;
 
         private static RegistryKey _rootKey = null;
@@ -36,7 +36,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                     {
                         if (hKey != null)
                         {
-                            _rootKey = hKey.CreateSubKey(KeyMarcoPath, true);
+                            _rootKey = hKey.CreateSubKey(KeyMacroPath, true);
                         }
                     }
                 }
@@ -66,7 +66,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
             { MouseButtons.XButton2, AccessoryMacroPhysicalButton.RightTripleKey }
         };
 
-        private static IAccessoryMacroItemStorageModel _storageModel = new AccessoryMacroItemStorageWithoutProfileModel(KeyMarcoPath, AccessoryType.HPMouse_Daisy);
+        private static IAccessoryMacroItemStorageModel _storageModel = new AccessoryMacroItemStorageWithoutProfileModel(KeyMacroPath, AccessoryType.HPMouse_Daisy);
 
         public static void ResetDaisyEvents(bool reset)
         {
@@ -120,22 +120,22 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                     return;
                 }
 
-                ObservableCollection<AccessoryMacroItem> _appliedMacroList = new ObservableCollection<AccessoryMacroItem>();
+                ObservableCollection<AccessoryMacroItem> appliedMacroList = new ObservableCollection<AccessoryMacroItem>();
 
-                _appliedMacroList = Task.Run(async () =>
+                appliedMacroList = Task.Run(async () =>
                 {
                     return await _storageModel.GetAllMacroItemsAsync();
                 }).Result;
                 _storageModel.AppliedButtonHelper.ReloadAppliedTable();
 
-                var _appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(AccessoryType.HPMouse_Daisy);
-                if (_appliedBtns.Count > 0)
+                var appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(AccessoryType.HPMouse_Daisy);
+                if (appliedBtns.Count > 0)
                 {
                     if (!DaisyMouseCodeTable.ContainsKey(args.Button)) return;
                     var triggerZone = DaisyMouseCodeTable[args.Button];
-                    if (_appliedBtns.ContainsKey(triggerZone))
+                    if (appliedBtns.ContainsKey(triggerZone))
                     {
-                        var macro = MacroFactory.CreateMacro(_appliedMacroList.Where(item => item.Guid.Equals(_appliedBtns[triggerZone])).FirstOrDefault());
+                        var macro = MacroFactory.CreateMacro(appliedMacroList.Where(item => item.Guid.Equals(appliedBtns[triggerZone])).FirstOrDefault());
                         macro?.run(false);
                     }
                 }
@@ -161,12 +161,12 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
 
         public static void SetMouseEnableFlag(bool isMacroEnable)
         {
-            RootKey.SetValue(KeyMarcoEnableFlag, isMacroEnable);
+            RootKey.SetValue(KeyMacroEnableFlag, isMacroEnable);
         }
 
         public static bool GetMouseEnableFlag()
         {
-            var value = RootKey.GetValue(KeyMarcoEnableFlag);
+            var value = RootKey.GetValue(KeyMacroEnableFlag);
             return (value == null || bool.Parse(value.ToString()));
         }
 

@@ -19,7 +19,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
     public class WoodstockHelper
     {
         private const AccessoryType WOODSTOCK = AccessoryType.HP_435_Wireless_Keyboard_Woodstock;
-        private const string KeyMarcoPath = @"AccMacros";
+        private const string KeyMacroPath = @"AccMacros";
         private static readonly object locker = new object();
         private static readonly McuKBLightingHSAClient _hsaClient = new McuKBLightingHSAClient();
         public const string keyboardCompareString = "mi_02";
@@ -29,7 +29,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
         }
 
         // HEX code for p1, p2, p3, p4, wheel press
-        private static readonly Dictionary<byte, AccessoryMacroPhysicalButton> WoodstockMouseCodeTable = new Dictionary<byte, AccessoryMacroPhysicalButton>()
+        private static readonly Dictionary<byte, AccessoryMacroPhysicalButton> WoodstockKeyCodeTable = new Dictionary<byte, AccessoryMacroPhysicalButton>()
         {
             { 0x10, AccessoryMacroPhysicalButton.P1 },
             { 0x11, AccessoryMacroPhysicalButton.P2 },
@@ -43,7 +43,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
 
         private static readonly object macroLock = new object();
 
-        private static readonly IAccessoryMacroItemStorageModel _storageModel = new AccessoryMacroItemStorageModel(KeyMarcoPath, WOODSTOCK);
+        private static readonly IAccessoryMacroItemStorageModel _storageModel = new AccessoryMacroItemStorageModel(KeyMacroPath, WOODSTOCK);
 
         private static readonly string ClassName = nameof(WoodstockHelper);
 
@@ -98,14 +98,14 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                         case 0x13:
                         case 0x14:
                             _storageModel.AppliedButtonHelper.ReloadAppliedTable();
-                            var _appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(WOODSTOCK);
+                            var appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(WOODSTOCK);
                             
-                            var triggerZone = WoodstockMouseCodeTable[keyCode];
-                            if (_appliedBtns.ContainsKey(triggerZone))
+                            var triggerZone = WoodstockKeyCodeTable[keyCode];
+                            if (appliedBtns.ContainsKey(triggerZone))
                             {
                                 AccessoryMacroItem item = null;
-                                string guid = _appliedBtns[triggerZone];
-                                if(!_storageModel.GetMacroItemByGUID(_appliedBtns[triggerZone], ref item))
+                                string guid = appliedBtns[triggerZone];
+                                if(!_storageModel.GetMacroItemByGUID(appliedBtns[triggerZone], ref item))
                                 {
                                     OMENEventSource.Log.Error("AccessoryMacroBg::WoodstockHelper - KeyUpEventHandler - Query macro fail;");
                                     OMENEventSource.Log.Error("AccessoryMacroBg::WoodstockHelper - KeyUpEventHandler - macro guid: " + guid + ";");
@@ -186,7 +186,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                 ObservableCollection<AccessoryMacroItem> macroList = new ObservableCollection<AccessoryMacroItem>();
                 var t = Task.Run(async () =>
                 {
-                    IAccessoryMacroItemStorageModel storageModel = new AccessoryMacroItemStorageModel(KeyMarcoPath, WOODSTOCK);
+                    IAccessoryMacroItemStorageModel storageModel = new AccessoryMacroItemStorageModel(KeyMacroPath, WOODSTOCK);
                     return await storageModel.GetAllMacroItemsAsync();
                 });
                 macroList = t.Result;
@@ -194,15 +194,15 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                     return false;//return if no macro
                 
                 _storageModel.AppliedButtonHelper.ReloadAppliedTable();
-                var _appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(WOODSTOCK);
+                var appliedBtns = _storageModel.AppliedButtonHelper.GetAppliedButtonsByDevice(WOODSTOCK);
                 int retryCount = 0;
                 await Task.Delay(150);
-                OMENEventSource.Log.Info("[AccessoryMacroBg] WoodstockHelper - ResetMacroOnPKeysImpl - _appliedBtns count = " + _appliedBtns.Count.ToString());
-                foreach (var item in _appliedBtns)
+                OMENEventSource.Log.Info("[AccessoryMacroBg] WoodstockHelper - ResetMacroOnPKeysImpl - _appliedBtns count = " + appliedBtns.Count.ToString());
+                foreach (var item in appliedBtns)
                 {
                     OMENEventSource.Log.Info("[AccessoryMacroBg] WoodstockHelper - ResetMacroOnPKeysImpl - " + item.Key.ToString() + " with macro = " + item.Value.ToString());
                 }
-                foreach (var target in _appliedBtns)
+                foreach (var target in appliedBtns)
                 {
                     var macro = macroList.Where(item => item.Guid.Equals(target.Value));
                     retryCount = 0;
