@@ -100,7 +100,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
 
             lock(macroLock)
             {
-                MouseEventArgs args = (System.Windows.Forms.MouseEventArgs)obj.Payload.Object;
+                MouseEventArgs args = (MouseEventArgs)obj.Payload.Object;
                 if (!DaisyMouseCodeTable.ContainsKey(args.Button))
                     return;
                 if (!isKeyPress.ContainsValue(false))
@@ -120,9 +120,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                     return;
                 }
 
-                ObservableCollection<AccessoryMacroItem> appliedMacroList = new ObservableCollection<AccessoryMacroItem>();
-
-                appliedMacroList = Task.Run(async () =>
+                ObservableCollection<AccessoryMacroItem> appliedMacroList = Task.Run(async () =>
                 {
                     return await _storageModel.GetAllMacroItemsAsync();
                 }).Result;
@@ -151,7 +149,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
 
             lock(macroLock)
             {
-                MouseEventArgs args = (System.Windows.Forms.MouseEventArgs)obj.Payload.Object;
+                MouseEventArgs args = (MouseEventArgs)obj.Payload.Object;
                 if (isKeyPress.ContainsKey(args.Button))
                 {
                     isKeyPress[args.Button] = true;

@@ -54,7 +54,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
             {
                 return;
             }
-            this.LogInfo($"[AccessoryMacroBg] OnProfileChanged", nameof(OnProfileChanged));
+            this.LogInfo("[AccessoryMacroBg] OnProfileChanged", nameof(OnProfileChanged));
             Task.Run(() =>
             {
                 WoodstockHelper.ResetWoodstockMacros(true);

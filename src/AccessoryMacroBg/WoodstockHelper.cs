@@ -105,7 +105,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                             {
                                 AccessoryMacroItem item = null;
                                 string guid = appliedBtns[triggerZone];
-                                if(!_storageModel.GetMacroItemByGUID(appliedBtns[triggerZone], ref item))
+                                if(!_storageModel.GetMacroItemByGUID(guid, ref item))
                                 {
                                     OMENEventSource.Log.Error("AccessoryMacroBg::WoodstockHelper - KeyUpEventHandler - Query macro fail;");
                                     OMENEventSource.Log.Error("AccessoryMacroBg::WoodstockHelper - KeyUpEventHandler - macro guid: " + guid + ";");
@@ -163,9 +163,9 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
                 }
                 catch (Exception ex)
                 {
-                    OMENEventSource.Log.Error($"{nameof(ClearF24ResultAsync)} of {"AccessoryMacroBg"} : {ex}");
+                    OMENEventSource.Log.Error($"{nameof(ClearF24ResultAsync)} of AccessoryMacroBg : {ex}");
                     //Send crash info to Server by VSAppCenter
-                    VSAppCenterLogger.Instance.SendEvent("RpcCallEvent", $"{nameof(ClearF24ResultAsync)}: of {"AccessoryMacroBg"} " + ex.Message);
+                    VSAppCenterLogger.Instance.SendEvent("RpcCallEvent", $"{nameof(ClearF24ResultAsync)}: of AccessoryMacroBg " + ex.Message);
                 }
             }).Wait();
         }
@@ -183,13 +183,11 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
             {
                 IAccessoryMacroHIDCommandModel hidCommandModel = new AccessoryMacroHIDCommandModelV2(WOODSTOCK);
                 await hidCommandModel.RestoreDeviceToDefault();
-                ObservableCollection<AccessoryMacroItem> macroList = new ObservableCollection<AccessoryMacroItem>();
-                var t = Task.Run(async () =>
+                ObservableCollection<AccessoryMacroItem> macroList = Task.Run(async () =>
                 {
                     IAccessoryMacroItemStorageModel storageModel = new AccessoryMacroItemStorageModel(KeyMacroPath, WOODSTOCK);
                     return await storageModel.GetAllMacroItemsAsync();
-                });
-                macroList = t.Result;
+                }).Result;
                 if (macroList == null)
                     return false;//return if no macro
                 
@@ -229,7 +227,7 @@ namespace IXVEVO.Omen.Background.AccessoryMacroBg
             catch (Exception ex)
             {
                 totalSuccess = false;
-                OMENEventSource.Log.Error(WoodstockHelper.ClassName + "::ResetMacroOnPKeysImpl - catch exception: " + ex.ToString());
+                OMENEventSource.Log.Error(ClassName + "::ResetMacroOnPKeysImpl - catch exception: " + ex.ToString());
             }
             return totalSuccess;
         }
